@@ -45,14 +45,35 @@ static class Helpers
         return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
     }
 
-    /// <summary>Runs a body on its own STA thread, as a Forms program's Main would, and rethrows its failure.</summary>
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> uiWork = new System.Collections.Concurrent.BlockingCollection<Action>();
+
+    /// <summary>
+    /// Queues a body for the one STA thread that every window of the tests runs on, as a Forms
+    /// program's Main would: Mono's Forms synchronization context stays bound to the first UI thread.
+    /// </summary>
+    internal static void OnUiThreadAsync(Action body)
+    {
+        lock (uiWork)
+        {
+            if (uiWork.Count == 0 && uiThread == null)
+            {
+                uiThread = new Thread(delegate() { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+                uiThread.SetApartmentState(ApartmentState.STA);
+                uiThread.Start();
+            }
+        }
+        uiWork.Add(body);
+    }
+
+    static Thread uiThread;
+
+    /// <summary>Runs a body on the UI thread and rethrows its failure.</summary>
     internal static void OnUiThread(Action body)
     {
         Exception failure = null;
-        Thread thread = new Thread(delegate() { try { body(); } catch (Exception error) { failure = error; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert(thread.Join(120000), "UI thread did not finish");
+        ManualResetEvent finished = new ManualResetEvent(false);
+        OnUiThreadAsync(delegate() { try { body(); } catch (Exception error) { failure = error; } finally { finished.Set(); } });
+        Assert(finished.WaitOne(120000), "UI thread did not finish");
         if (failure != null) throw new Exception("UI thread failed", failure);
     }
 
