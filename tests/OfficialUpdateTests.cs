@@ -43,8 +43,11 @@ public sealed class OfficialUpdateTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
     }
 
-    [Fact]
-    public void UpdateIsDownloadedCheckedAndInstalledOnExit()
+    /// <summary>
+    /// Starts a non-test run installed by the setup program, has the page ask for the update, and
+    /// lets install() finish it; returns the switches the staged installer was started with.
+    /// </summary>
+    string DownloadThenInstall(Action<LauncherSession> install)
     {
         using (SHA256 sha = SHA256.Create()) Offer("99.0.0", BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(installer))).Replace("-", ""));
         string setupMark = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "unins000.exe");
@@ -60,16 +63,28 @@ public sealed class OfficialUpdateTests : IDisposable
                 Assert.Equal(new FileInfo(installer).Length, session.Field<long>("updateReceived"));
                 Assert.Equal("简灯 99.0.0 已下载并校验，即将自动安装并重启。", session.Field<Label>("updateMessage").Text);
                 string staged = session.Field<PreparedUpdate>("preparedUpdate").Path;
-                session.Ui(() => { session.Field<ToolStripMenuItem>("exitItem").PerformClick(); return 0; });
-                Assert.True(session.Ended());
+                install(session);
+                Assert.True(session.Ended(60000));
                 LauncherSession.Wait(() => File.Exists(staged + ".ran"), "installer");
-                Assert.Equal("/VERYSILENT /SUPPRESSMSGBOXES /NORESTART", File.ReadAllText(staged + ".ran"));
+                return File.ReadAllText(staged + ".ran");
             }
         }
         finally
         {
             File.Delete(setupMark);
         }
+    }
+
+    [Fact]
+    public void UpdateIsDownloadedCheckedAndInstalledOnExit()
+    {
+        Assert.Equal("/VERYSILENT /SUPPRESSMSGBOXES /NORESTART", DownloadThenInstall(session => session.Ui(() => { session.Field<ToolStripMenuItem>("exitItem").PerformClick(); return 0; })));
+    }
+
+    [Fact]
+    public void PreparedUpdateInstallsItselfOnceInputIsIdle()
+    {
+        Assert.Equal("/VERYSILENT /SUPPRESSMSGBOXES /NORESTART", DownloadThenInstall(session => { }));
     }
 
     [Fact]
