@@ -1,9 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
