@@ -30,14 +30,18 @@ static class Helpers
 
     internal static Process Start(string exe, params string[] args)
     {
-        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Output(exe) + "\" " + string.Join(" ", args))
+        return Process.Start(StartInfo(exe, args));
+    }
+
+    internal static ProcessStartInfo StartInfo(string exe, params string[] args)
+    {
+        return new ProcessStartInfo("mono", "\"" + Output(exe) + "\" " + string.Join(" ", args))
         {
             UseShellExecute = false,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
-        return Process.Start(start);
     }
 
     internal static T Field<T>(object owner, string name)

@@ -16,7 +16,7 @@ public class SiudiWorkerJobTests
     public void WorkerDrivesDeviceOverJsonLines()
     {
         string frames = Path.Combine(Helpers.TempFolder(), "frames.txt");
-        System.Diagnostics.ProcessStartInfo start = Helpers.Start("SiudiWorker.exe").StartInfo;
+        System.Diagnostics.ProcessStartInfo start = Helpers.StartInfo("SiudiWorker.exe");
         start.EnvironmentVariables["SIUDI_STUB_PORTS"] = "2";
         start.EnvironmentVariables["SIUDI_STUB_FRAMES"] = frames;
         using (System.Diagnostics.Process worker = System.Diagnostics.Process.Start(start))
