@@ -59,7 +59,7 @@ static class Helpers
     {
         lock (uiWork)
         {
-            if (uiWork.Count == 0 && uiThread == null)
+            if (uiThread == null)
             {
                 uiThread = new Thread(delegate() { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
                 uiThread.SetApartmentState(ApartmentState.STA);
