@@ -151,8 +151,10 @@ internal sealed class DesktopWindow : Form
         retryButton.FlatStyle = FlatStyle.Flat;
         retryButton.ForeColor = System.Drawing.Color.White;
         // Docking is applied from the last-added child backwards. The right-docked retry button,
-        // added after the label, therefore takes the right edge, and the label fills the rest.
+        // added last, therefore takes the right edge, the update button sits to its left, and the
+        // label fills the rest.
         statusBar.Controls.Add(statusLabel);
+        statusBar.Controls.Add(updateButton);
         statusBar.Controls.Add(retryButton);
 
         view = new WebView2();
