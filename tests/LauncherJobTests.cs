@@ -60,7 +60,7 @@ public class LauncherJobTests
             session.Click("https://ftdichip.com/drivers/vcp-drivers/");
             LauncherSession.Wait(() => session.Status.Contains("原厂下载入口"), "official page");
             Assert.DoesNotContain("SIUDI7B", session.Status);
-            session.Ui(() => { Helpers.Field<Button>(session.Window, "updateButton").PerformClick(); return 0; });
+            Assert.True(session.ClickStatusButton("手动更新后台"));
             LauncherSession.Wait(() => session.Dialogs.Contains("简灯控制台"), "updater refusal");
         }
     }

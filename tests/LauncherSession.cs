@@ -113,6 +113,18 @@ sealed class LauncherSession : IDisposable
         });
     }
 
+    /// <summary>Clicks the status bar's button with this text, as a user would; false when it is not shown.</summary>
+    internal bool ClickStatusButton(string text)
+    {
+        return Ui(delegate
+        {
+            Button button = Helpers.Field<Panel>(Window, "statusBar").Controls.OfType<Button>().First(control => control.Text == text);
+            if (!button.Visible) return false;
+            button.PerformClick();
+            return true;
+        });
+    }
+
     internal void Loaded(string page)
     {
         Wait(() => Page == Options.Url + page && Helpers.Field<PageDocumentState>(Window, "document").Alive, page);

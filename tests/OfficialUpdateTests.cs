@@ -87,6 +87,33 @@ public sealed class OfficialUpdateTests : IDisposable
     }
 
     [Fact]
+    public void StatusBarStartsManualUpdateHelper()
+    {
+        string python = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Python", "Python312");
+        Directory.CreateDirectory(python);
+        File.Copy(Helpers.Output(Path.Combine("runtime", "python", "pythonw.exe")), Path.Combine(python, "pythonw.exe"));
+        string log = Helpers.Output("manual-update.log");
+        try
+        {
+            using (LauncherSession session = new LauncherSession())
+            {
+                Assert.False(session.Options.IsTest);
+                session.Loaded("");
+                session.Click("账号登录");
+                LauncherSession.Wait(() => session.Status.Contains("账号登录"), "account link");
+                Assert.True(session.ClickStatusButton("手动更新后台"));
+                LauncherSession.Wait(() => File.Exists(log), "manual update helper");
+                Assert.Empty(session.Dialogs);
+            }
+            Assert.EndsWith(" " + AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "\n", File.ReadAllText(log));
+        }
+        finally
+        {
+            File.Delete(log);
+        }
+    }
+
+    [Fact]
     public async Task OfferNeedsNewerVersionAndMatchingHash()
     {
         OfficialUpdateProcess update = new OfficialUpdateProcess(LaunchOptions.Parse(new string[0], AppDomain.CurrentDomain.BaseDirectory));
