@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 public class LauncherJobTests
@@ -79,6 +81,25 @@ public class LauncherJobTests
             session.Click("ftdi-cdm");
             LauncherSession.Wait(() => session.Status == "驱动包已保存。请解压后按说明安装。", "saved");
             Assert.Equal("driver zip", File.ReadAllText(session.SavePath));
+        }
+    }
+
+    [Fact]
+    public void RetryAfterBrowserFailureShowsNewPageBelowStatusBar()
+    {
+        using (LauncherSession session = new LauncherSession(TestRun(40105)))
+        {
+            session.Loaded("");
+            LauncherSession.Wait(() => session.Status == "", "status bar hidden");
+            WebView2 failed = session.Field<WebView2>("view");
+            // The stand-in has no browser process, so the test raises its failure as the runtime would.
+            session.Ui(() => { Helpers.Field<EventHandler<CoreWebView2ProcessFailedEventArgs>>(failed.CoreWebView2, "ProcessFailed")(failed.CoreWebView2, new CoreWebView2ProcessFailedEventArgs()); return 0; });
+            Assert.True(session.ClickStatusButton("重试"));
+            LauncherSession.Wait(() => session.Field<WebView2>("view") != failed, "new view");
+            session.Loaded("");
+            session.Click("账号登录");
+            LauncherSession.Wait(() => session.Status.Contains("账号登录"), "account link");
+            Assert.Equal(session.Field<Panel>("statusBar").Bottom, session.Field<WebView2>("view").Top);
         }
     }
 }

@@ -304,8 +304,8 @@ internal sealed class DesktopWindow : Form
                 view.DefaultBackgroundColor = BackColor;
                 Controls.Add(view);
                 // Child order decides docking order, so the replacement is moved from the end of
-                // the collection to index 1.
-                Controls.SetChildIndex(view, 1);
+                // the collection back to index 0, where the first view stood.
+                Controls.SetChildIndex(view, 0);
                 initialized = false;
                 pageFailed = false;
             }

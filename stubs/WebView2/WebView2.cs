@@ -139,8 +139,10 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-        /// <summary>Declared for the host; the stand-in has no browser process that could fail.</summary>
-        public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed { add { } remove { } }
+        /// <summary>The stand-in has no browser process that could fail, so it never raises this itself.</summary>
+#pragma warning disable 67
+        public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
+#pragma warning restore 67
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
