@@ -20,7 +20,7 @@ using Microsoft.Win32;
 internal static class Mini1Repair
 {
     /// <summary>
-    /// Same value as the runtime entry in Inputs; it is used to check both the installed file and
+    /// The runtime's hash, used for its entry in Inputs and to check both the installed file and
     /// the freshly copied temporary file.
     /// </summary>
     internal const string RuntimeHash = "86a19dfc6ab24450391610fa978f2d591f52792eeada06e0d5a32eeb41004454";
@@ -34,7 +34,7 @@ internal static class Mini1Repair
     /// </summary>
     private static readonly Dictionary<string, string> Inputs = new Dictionary<string, string>
     {
-        { "assets\\wing-runtime.bin", "86a19dfc6ab24450391610fa978f2d591f52792eeada06e0d5a32eeb41004454" },
+        { "assets\\wing-runtime.bin", RuntimeHash },
         { "driver\\onpcwing.inf", "40d861b552d1c3b2377b34a76d4adb5a38d0ffa2e2194462ba573387229f69a9" },
         { "driver\\onpcwingX64.cat", "699af3f7d17c7b1da28e47c8cb22ed5f86a375e6a6c3a25687fc4687f0a95ca7" },
         { "driver\\amd64\\WdfCoInstaller01009.dll", "18487b4ff94edccc98ed59d9fca662d4a1331c5f1e14df8db3093256dd9f1c3e" },
@@ -304,16 +304,16 @@ internal static class Mini1Repair
         try
         {
             // The empty temp folder must make ValidateTarget throw; the flag records that it did.
-            bool invalidAccepted = false;
+            bool invalidRejected = false;
             try
             {
                 ValidateTarget(directory);
             }
             catch
             {
-                invalidAccepted = true;
+                invalidRejected = true;
             }
-            if (!invalidAccepted)
+            if (!invalidRejected)
             {
                 throw new Exception("Invalid target was accepted");
             }
