@@ -229,7 +229,7 @@ internal static class InstanceCommands {
     /// </summary>
     internal static int RequestExit(string key) {
         try {
-            using (EventWaitHandle process = EventWaitHandle.OpenExisting(ExitEventName(key))) process.Set();
+            using (EventWaitHandle exitEvent = EventWaitHandle.OpenExisting(ExitEventName(key))) exitEvent.Set();
             return 0;
         } catch (WaitHandleCannotBeOpenedException) {
             return 1;
@@ -396,7 +396,7 @@ internal static class LoopbackProbe {
             } finally {
                 // After a timeout the connect task may fault later, when the client is disposed.
                 // Reading its Exception marks that fault as observed.
-                if (pending != null && !pending.IsCompleted) pending.ContinueWith(task => { var consumed = task.Exception; }, TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
+                if (pending != null && !pending.IsCompleted) pending.ContinueWith(task => { _ = task.Exception; }, TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
             }
         }
     }
@@ -450,9 +450,9 @@ internal sealed class LocalBackend {
         if (state == LoopbackReachability.Refused) return false;
         if (state != LoopbackReachability.Reachable) throw new Exception("暂时无法确认本机端口状态，请稍后重试；没有启动或关闭任何服务。");
         try {
-            Dictionary<string, object> state_value = Request("api/state", "GET", null, null, 1200);
+            Dictionary<string, object> backendState = Request("api/state", "GET", null, null, 1200);
             ControlIdentity identity = Identity();
-            if (!state_value.ContainsKey("fixtures") || Json.String(state_value, "boot_id") != identity.BootId) throw new Exception("此端口不是本文件夹启动的简灯后台。");
+            if (!backendState.ContainsKey("fixtures") || Json.String(backendState, "boot_id") != identity.BootId) throw new Exception("此端口不是本文件夹启动的简灯后台。");
             return true;
         } catch (WebException exception) {
             throw new Exception("无法确认简灯后台，请稍后重试；没有关闭任何服务。", exception);
