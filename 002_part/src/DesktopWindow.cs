@@ -417,7 +417,7 @@ internal sealed class DesktopWindow : Form
                 string command = DriverDownloadPolicy.SiudiRepairCommand(options);
                 // The launch-local URL passes -PickLocalKit so the tool asks for a local archive.
                 // The plain launch URL starts it with no arguments.
-                bool pickLocalKit = args.Uri == options.Url + "api/driver-packages/siudi7b-repair/launch-local";
+                bool pickLocalKit = args.Uri == options.Url + DriverDownloadPolicy.SiudiRepairLocalLaunchPath;
                 // The working directory is set to the tool's own folder.
                 Process.Start(new ProcessStartInfo(command) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(command), Arguments = pickLocalKit ? "-PickLocalKit" : "" });
                 Status(pickLocalKit ? "已打开 SIUDI7B 修复工具，可选择本机 SDK 压缩包。" : "已打开 SIUDI7B 修复工具，请在命令窗口按回车。", true);
@@ -454,7 +454,7 @@ internal sealed class DesktopWindow : Form
         // the plus URL then overrides all three, so it gets an .exe filter and the exe default
         // extension.
         bool wing = args.DownloadOperation.Uri == options.Url + "api/driver-packages/ma2-onpc-wing/download";
-        bool repair = args.DownloadOperation.Uri == options.Url + "api/driver-packages/siudi7b-repair/download";
+        bool repair = args.DownloadOperation.Uri == options.Url + DriverDownloadPolicy.SiudiRepairDownloadPath;
         string title = wing ? "保存 Mini1 安装程序" : repair ? "保存 SIUDI7B 修复工具" : "保存 FTDI 离线驱动包";
         string name = wing ? "jiandeng-mini1-components-x64-1.0.5.exe" : repair ? "JianDeng-SIUDI7B-Repair.zip" : "ftdi-cdm-2.12.36.4-windows.zip";
         string filter = wing ? "安装程序 (*.exe)|*.exe" : "ZIP 压缩包 (*.zip)|*.zip";
@@ -667,23 +667,23 @@ internal sealed class DesktopWindow : Form
     }
 
     /// <summary>
-    /// Here automatic is true when an automatic-install error is stored. The notice then shows that
-    /// error with a manual install button, and the tray exit text does not promise an install.
+    /// When an automatic-install error is stored, the notice shows that error with a manual install
+    /// button, and the tray exit text does not promise an install.
     /// Otherwise the state stays waiting if it already is, and becomes ready if not.
     /// </summary>
     void OfferReadyUpdate()
     {
         if (disposed || exiting) return;
-        bool automatic = !string.IsNullOrEmpty(automaticUpdateError);
-        exitItem.Text = automatic ? "退出简灯" : "退出简灯并安装更新";
+        bool automaticFailed = !string.IsNullOrEmpty(automaticUpdateError);
+        exitItem.Text = automaticFailed ? "退出简灯" : "退出简灯并安装更新";
         updateProgress.Style = ProgressBarStyle.Continuous;
         updateProgress.Value = 100;
-        string state = automatic ? "error" : updateState == "waiting" ? "waiting" : "ready";
+        string state = automaticFailed ? "error" : updateState == "waiting" ? "waiting" : "ready";
         SetUpdateState(state);
-        string message = automatic
+        string message = automaticFailed
             ? automaticUpdateError
             : state == "waiting" ? "简灯 " + preparedUpdate.Version + " 已就绪，空闲后会自动安装并重启。" : "简灯 " + preparedUpdate.Version + " 已下载并校验，即将自动安装并重启。";
-        OfferUpdate(message, automatic ? "手动安装" : "退出并安装");
+        OfferUpdate(message, automaticFailed ? "手动安装" : "退出并安装");
     }
 
     /// <summary>
@@ -766,7 +766,7 @@ internal sealed class DesktopWindow : Form
     {
         if (!preparingUpdate || disposed || exiting) return;
         double idle = updateDownloadClock.Elapsed.TotalSeconds - updateLastBytesAt;
-        string phase = idle >= 5 ? "等待网络数据 " + ((int)idle) + " 秒"
+        string phase = idle >= 5 ? "等待网络数据 " + (int)idle + " 秒"
             : updateReceived > 0 ? TransferSize(updateBytesPerSecond) + "/s"
             : "正在连接官网";
         string message = "简灯 " + offeredVersion + " · " + phase;
@@ -994,7 +994,7 @@ internal sealed class DesktopWindow : Form
                 // Deferrals and a backend 409 reply only postpone the automatic install by one
                 // interval. Other errors are stored in automaticUpdateError, which stops further
                 // automatic attempts and offers manual install.
-                if (error is UpdateDeferredException || (error as BackendHttpException) != null && ((BackendHttpException)error).Status == 409)
+                if (error is UpdateDeferredException || error is BackendHttpException backendError && backendError.Status == 409)
                 {
                     nextAutoInstall = DateTime.UtcNow.AddMilliseconds(AutomaticUpdateInterval);
                     SetUpdateState("waiting");
