@@ -106,14 +106,14 @@ internal static class SiudiWorkerTests {
             }
             sdk = new FakeSiudiSdk();
             using (SiudiSession session = new SiudiSession(sdk)) {
-                object identity;
+                object id;
                 // A levels array of 512 nulls is a bad frame; it must fail before the SDK is
                 // opened.
                 Dictionary<string, object> request = new Dictionary<string, object> { { "id", 1 }, { "command", "send" }, { "levels", new object[512] } };
-                Failure(() => WorkerProtocol.Execute(session, request, out identity), "siudi_invalid_frame");
+                Failure(() => WorkerProtocol.Execute(session, request, out id), "siudi_invalid_frame");
                 // A non-numeric id makes the request invalid.
                 request["id"] = true;
-                Failure(() => WorkerProtocol.Execute(session, request, out identity), "siudi_invalid_request");
+                Failure(() => WorkerProtocol.Execute(session, request, out id), "siudi_invalid_request");
                 Check(sdk.Opens == 0 && sdk.Sends == 0, "Invalid requests cannot touch SDK.");
             }
             // The line is longer than the read bound, so ReadLine reports truncation and must
